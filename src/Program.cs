@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -12,6 +13,12 @@ namespace vdstester
     {
         static void Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("usage: vdstester <device name>");
+                Environment.ExitCode = 1;
+                return;
+            }
             Console.WriteLine("resolving " + args[0]);
             DevicePathResolver.Resolve(args[0], out string name);
         }
@@ -27,6 +34,7 @@ namespace vdstester
         private static void Initialize()
         {
             Console.WriteLine("Initializing");
+            var current = new HashSet<string>();
             // DriveInfo names look like "C:\"; the backslash is removed so the value passed to
             // QueryDosDevice and stored in the cache is "C:".
             using (var drives = DriveInfo.GetDrives().Select(s => s.Name.Replace("\\", "")).GetEnumerator())
@@ -47,9 +55,16 @@ namespace vdstester
                         // If two drives report the same target, the drive enumerated later
                         // replaces the earlier mapping.
                         deviceMappings.AddOrUpdate(path, driveLetter, (key, oldValue) => driveLetter);
+                        current.Add(path);
                         Console.WriteLine("adding drive name " + path);
                     }
                 }
+            }
+            // Names that no drive reports any more are dropped, so they don't resolve to a
+            // drive letter that now belongs to another volume.
+            foreach (var stale in deviceMappings.Keys.Except(current))
+            {
+                deviceMappings.TryRemove(stale, out _);
             }
         }
 

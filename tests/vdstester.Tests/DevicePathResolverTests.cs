@@ -13,23 +13,35 @@ namespace vdstester.Tests
             File.WriteAllLines(Path.Combine(folder, "dosdevices"), lines);
         }
 
+        private static (int ExitCode, string Output) RunProgram(string folder, params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(typeof(DevicePathResolver).Assembly.Location);
+            foreach (string arg in args)
+            {
+                start.ArgumentList.Add(arg);
+            }
+            using (var program = Process.Start(start))
+            {
+                string output = program.StandardOutput.ReadToEnd() + program.StandardError.ReadToEnd();
+                program.WaitForExit();
+                return (program.ExitCode, output);
+            }
+        }
+
         [Fact]
         public void ProgramTracesTheDriveTableItBuilds()
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
             WriteTable(folder, @"/=\Device\HarddiskVolume3");
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
-            start.ArgumentList.Add(typeof(DevicePathResolver).Assembly.Location);
-            start.ArgumentList.Add(@"\Device\HarddiskVolume3");
-            using (var program = Process.Start(start))
-            {
-                string output = program.StandardOutput.ReadToEnd();
-                program.WaitForExit();
-                Directory.Delete(folder, true);
-                Assert.Equal(0, program.ExitCode);
-                Assert.Contains(@"resolving \Device\HarddiskVolume3", output);
-                Assert.Contains(@"adding drive name \Device\HarddiskVolume3", output);
-            }
+            var run = RunProgram(folder, @"\Device\HarddiskVolume3");
+            var bare = RunProgram(folder);
+            Directory.Delete(folder, true);
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains(@"resolving \Device\HarddiskVolume3", run.Output);
+            Assert.Contains(@"adding drive name \Device\HarddiskVolume3", run.Output);
+            Assert.Equal(1, bare.ExitCode);
+            Assert.StartsWith("usage: vdstester", bare.Output);
         }
 
         [Fact]
@@ -46,6 +58,11 @@ namespace vdstester.Tests
             Assert.True(DevicePathResolver.Resolve(@"\Device\HarddiskVolume1", out drive));
             Assert.Equal("/proc", drive);
             Assert.False(DevicePathResolver.Resolve(@"\Device\HarddiskVolume9", out _));
+
+            // Volume 3 is gone and its drive now stands for volume 5.
+            WriteTable(".", @"/=\Device\HarddiskVolume5");
+            Assert.True(DevicePathResolver.Resolve(@"\Device\HarddiskVolume5", out drive));
+            Assert.False(DevicePathResolver.Resolve(@"\Device\HarddiskVolume3", out _));
         }
 
         [Fact]
