@@ -37,27 +37,23 @@ namespace vdstester
             var current = new HashSet<string>();
             // DriveInfo names look like "C:\"; the backslash is removed so the value passed to
             // QueryDosDevice and stored in the cache is "C:".
-            using (var drives = DriveInfo.GetDrives().Select(s => s.Name.Replace("\\", "")).GetEnumerator())
+            foreach (string driveLetter in DriveInfo.GetDrives().Select(drive => drive.Name.Replace("\\", "")))
             {
-                while (drives.MoveNext())
+                Console.WriteLine("got drive " + driveLetter);
+
+                StringBuilder lpTargetPath = new StringBuilder(1024);
+                QueryDosDevice(driveLetter, lpTargetPath, lpTargetPath.Capacity);
+
+                Console.WriteLine($"resolved drive name {lpTargetPath}");
+                // Each piece of the returned target text becomes its own cache key pointing at
+                // the same drive letter.
+                foreach (var path in lpTargetPath.ToString().Split(';'))
                 {
-                    string driveLetter = drives.Current;
-                    Console.WriteLine("got drive " + driveLetter);
-
-                    StringBuilder lpTargetPath = new StringBuilder(1024);
-                    QueryDosDevice(driveLetter, lpTargetPath, lpTargetPath.Capacity);
-
-                    Console.WriteLine($"resolved drive name {lpTargetPath}");
-                    // Each piece of the returned target text becomes its own cache key pointing at
-                    // the same drive letter.
-                    foreach (var path in lpTargetPath.ToString().Split(';'))
-                    {
-                        // If two drives report the same target, the drive enumerated later
-                        // replaces the earlier mapping.
-                        deviceMappings.AddOrUpdate(path, driveLetter, (key, oldValue) => driveLetter);
-                        current.Add(path);
-                        Console.WriteLine("adding drive name " + path);
-                    }
+                    // If two drives report the same target, the drive enumerated later
+                    // replaces the earlier mapping.
+                    deviceMappings.AddOrUpdate(path, driveLetter, (key, oldValue) => driveLetter);
+                    current.Add(path);
+                    Console.WriteLine("adding drive name " + path);
                 }
             }
             // Names that no drive reports any more are dropped, so they don't resolve to a
