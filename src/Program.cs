@@ -130,19 +130,17 @@ namespace vdstester
                 return rawPath.Replace(@"Device\Mup", string.Empty);
             }
 
+            // There is no anchor here, so the device name can be followed by the rest of a
+            // path.
+            var match = Regex.Match(rawPath, "\\\\Device\\\\HarddiskVolume[0-9]*", RegexOptions.IgnoreCase);
+            if (match.Success && Resolve(match.Value, out string driveLetter))
             {
-                // There is no anchor here, so the device name can be followed by the rest of a
-                // path.
-                var match = Regex.Match(rawPath, "\\\\Device\\\\HarddiskVolume[0-9]*", RegexOptions.IgnoreCase);
-                if (match.Success && Resolve(match.Value, out string driveLetter))
-                {
-                    var beg = rawPath.IndexOf(match.Value);
-                    // Any text before the device name is dropped from the result.
-                    rawPath = rawPath.Substring(beg);
-                    // Example: \Device\HarddiskVolume3\a.txt becomes C:\a.txt when volume 3 maps
-                    // to C:.
-                    return rawPath.Replace(match.Value, driveLetter);
-                }
+                var beg = rawPath.IndexOf(match.Value);
+                // Any text before the device name is dropped from the result.
+                rawPath = rawPath.Substring(beg);
+                // Example: \Device\HarddiskVolume3\a.txt becomes C:\a.txt when volume 3 maps
+                // to C:.
+                return rawPath.Replace(match.Value, driveLetter);
             }
             // The path is returned unchanged when no rule applies or the volume has no drive
             // letter.
