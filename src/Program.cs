@@ -20,7 +20,7 @@ namespace vdstester
                 return;
             }
             Console.WriteLine("resolving " + args[0]);
-            DevicePathResolver.Resolve(args[0], out string name);
+            DevicePathResolver.Resolve(args[0], out _);
         }
     }
 
